@@ -19,7 +19,7 @@ namespace BELMEVEL.Analytics.Olap2014
     {
         Microsoft.SqlServer.Dts.Runtime.Application app;
         Microsoft.SqlServer.Dts.Runtime.Package newPkg;
-        string ClassName = "BELMEVEL.Analytics.Olap2012.DataOlap2012";
+        string ClassName = "BELMEVEL.Analytics.Olap2014.DataOlap2014";
         public DataOlap2014()
         {
         }
@@ -377,6 +377,7 @@ namespace BELMEVEL.Analytics.Olap2014
                     NewName = NewDatabaseName;
                 }
                 int fileExt = 0;
+                string FirstName = NewName;
                 while (true)
                 {
                     fileExt++;
@@ -384,13 +385,13 @@ namespace BELMEVEL.Analytics.Olap2014
                     {
                         throw new Exception(string.Format("Cannot clone the database '{0}', there are already too many copies of it", DatabaseName));
                     }
-                    if (NewName.EndsWith("_"))
+                    if (FirstName.EndsWith("_"))
                     {
-                        NewName = string.Format("{0}{1:D3}", NewName, fileExt);
+                        NewName = string.Format("{0}{1:D3}", FirstName, fileExt);
                     }
                     else
                     {
-                        NewName = string.Format("{0}_{1:D3}", NewName, fileExt);
+                        NewName = string.Format("{0}_{1:D3}", FirstName, fileExt);
                     }
                     if (s.Databases.ContainsName(NewName) == false)
                     {
@@ -976,7 +977,7 @@ namespace BELMEVEL.Analytics.Olap2014
         void AddPrecedenceConstraint(Dts.Executable fromStep, Dts.Executable toStep, Dts.DTSExecResult Condition)
         {
             DateTime StartTime = DateTime.Now;
-            string Method = "AddCheckSourceFilterStep";
+            string Method = "AddPrecedenceConstraint";
             if (LogClass.ServerLogRequired)
                 StartTime = LogClass.WriteMethodStart(ClassName, Method);
 
