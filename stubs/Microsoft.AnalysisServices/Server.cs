@@ -157,6 +157,10 @@ namespace Microsoft.AnalysisServices
         {
             return new XElement(Tag, new XElement("ID", ID), new XElement("Name", Name));
         }
+        internal static T FromXml<T>(XElement Element) where T : NamedComponent, new()
+        {
+            return new T { ID = Server.Child(Element, "ID")?.Value, Name = Server.Child(Element, "Name")?.Value };
+        }
     }
     public class Dimension : NamedComponent
     {
@@ -187,7 +191,7 @@ namespace Microsoft.AnalysisServices
 
         internal static Database FromXml(XElement Element)
         {
-            Database Db = new Database { ID = Server.Child(Element, "ID")?.Value, Name = Server.Child(Element, "Name")?.Value };
+            Database Db = FromXml<Database>(Element);
             Db.Dimensions.AddRange(Components<Dimension>(Element, "Dimensions"));
             Db.Cubes.AddRange(Components<Cube>(Element, "Cubes"));
             return Db;
@@ -195,7 +199,7 @@ namespace Microsoft.AnalysisServices
         static IEnumerable<T> Components<T>(XElement Element, string Collection) where T : NamedComponent, new()
         {
             return (Server.Child(Element, Collection)?.Elements() ?? Enumerable.Empty<XElement>())
-                .Select(Part => new T { ID = Server.Child(Part, "ID")?.Value, Name = Server.Child(Part, "Name")?.Value });
+                .Select(FromXml<T>);
         }
         internal XElement ToXml()
         {
