@@ -1076,22 +1076,22 @@ namespace BELMEVEL.Analytics.Olap2014
             try
             {
                 // Use the OS to find invalid path and file name characters
-                char[] FileNameChars = Path.GetInvalidPathChars();
-                char[] FullPathChars = Path.GetInvalidFileNameChars();
+                char[] PathChars = Path.GetInvalidPathChars();
+                char[] FileNameChars = Path.GetInvalidFileNameChars();
 
                 List<char> lstReturn = new List<char>();
-                for (int i = 0; i < FileNameChars.Length; i++)
+                for (int i = 0; i < PathChars.Length; i++)
                 {
-                    if (!lstReturn.Contains(FileNameChars[i]))
+                    if (!lstReturn.Contains(PathChars[i]))
                     {
-                        lstReturn.Add(FileNameChars[i]);
+                        lstReturn.Add(PathChars[i]);
                     }
                 }
-                for (int j = 0; j < FullPathChars.Length; j++)
+                for (int j = 0; j < FileNameChars.Length; j++)
                 {
-                    if (!lstReturn.Contains(FullPathChars[j]))
+                    if (!lstReturn.Contains(FileNameChars[j]))
                     {
-                        lstReturn.Add(FullPathChars[j]);
+                        lstReturn.Add(FileNameChars[j]);
                     }
                 }
                 return lstReturn;
