@@ -1009,17 +1009,17 @@ namespace BELMEVEL.Analytics.Olap2014
             {
                 // Check that characters are not invalid
                 List<char> lstInvalidChars = GetInvalidChars();
-                string culturedSiteDescription = SiteDescription;
-                string culturedCompanyDescription = CompanyDescription;
+                string cleanSiteDescription = SiteDescription;
+                string cleanCompanyDescription = CompanyDescription;
                 for (int i = 0; i < lstInvalidChars.Count; i++)
                 {
-                    if (culturedSiteDescription.Contains(lstInvalidChars[i].ToString()))
+                    if (cleanSiteDescription.Contains(lstInvalidChars[i].ToString()))
                     {
-                        culturedSiteDescription = culturedSiteDescription.Replace(lstInvalidChars[i], '_');
+                        cleanSiteDescription = cleanSiteDescription.Replace(lstInvalidChars[i], '_');
                     }
-                    if (culturedCompanyDescription.Contains(lstInvalidChars[i].ToString()))
+                    if (cleanCompanyDescription.Contains(lstInvalidChars[i].ToString()))
                     {
-                        culturedCompanyDescription = culturedCompanyDescription.Replace(lstInvalidChars[i], '_');
+                        cleanCompanyDescription = cleanCompanyDescription.Replace(lstInvalidChars[i], '_');
                     }
                 }
                 string ParentFolderName = "\\";
@@ -1034,7 +1034,7 @@ namespace BELMEVEL.Analytics.Olap2014
                 }
 
                 ParentFolderName = "\\BELMEVEL Analytics";
-                NewFolderName = culturedSiteDescription;
+                NewFolderName = cleanSiteDescription;
                 FullFolderName = "\\BELMEVEL Analytics\\" + NewFolderName;
                 if (!app.FolderExistsOnSqlServer(FullFolderName, ssisServer, null, null))
                 {
@@ -1043,8 +1043,8 @@ namespace BELMEVEL.Analytics.Olap2014
                         LogClass.WriteMethodMessage(ClassName, Method, string.Format("Created '{0}' folder on integration server '{1}'", NewFolderName, ssisServer));
                 }
 
-                ParentFolderName = "\\BELMEVEL Analytics\\" + culturedSiteDescription;
-                NewFolderName = "Company " + CompanyCode + " - " + culturedCompanyDescription;
+                ParentFolderName = "\\BELMEVEL Analytics\\" + cleanSiteDescription;
+                NewFolderName = "Company " + CompanyCode + " - " + cleanCompanyDescription;
                 FullFolderName = ParentFolderName + "\\" + NewFolderName;
                 if (!app.FolderExistsOnSqlServer(FullFolderName, ssisServer, null, null))
                 {
