@@ -655,11 +655,11 @@ namespace BELMEVEL.Analytics.Olap2014
             try
             {
                 Dts.Executable eInsertTmp = newPkg.Executables.Add("STOCK:PipelineTask");
-                Dts.TaskHost thNewSendMetricData = eInsertTmp as Dts.TaskHost;
-                thNewSendMetricData.Name = string.Format("Step {0:0#} - Insert all records into '{1}'", StepCount, TempTable);
+                Dts.TaskHost thInsertTmp = eInsertTmp as Dts.TaskHost;
+                thInsertTmp.Name = string.Format("Step {0:0#} - Insert all records into '{1}'", StepCount, TempTable);
 
                 // Create the data flow to get data and the transformations
-                MainPipe pipeMain = thNewSendMetricData.InnerObject as MainPipe;
+                MainPipe pipeMain = thInsertTmp.InnerObject as MainPipe;
                 ComponentEventHandler eventHandler = new ComponentEventHandler();
                 pipeMain.Events = Dts.DtsConvert.GetExtendedInterface(eventHandler);
 
@@ -670,9 +670,9 @@ namespace BELMEVEL.Analytics.Olap2014
                 metaOleDbSource.Name = string.Format("Ole DB Source");
                 IDTSDesigntimeComponent100 dcSource = metaOleDbSource.Instantiate();
                 dcSource.ProvideComponentProperties();
-                Dts.ConnectionManager cMetricSource = newPkg.Connections["Belmevel_Source"];
-                metaOleDbSource.RuntimeConnectionCollection[0].ConnectionManager = Dts.DtsConvert.GetExtendedInterface(cMetricSource);
-                metaOleDbSource.RuntimeConnectionCollection[0].ConnectionManagerID = cMetricSource.ID;
+                Dts.ConnectionManager cSource = newPkg.Connections["Belmevel_Source"];
+                metaOleDbSource.RuntimeConnectionCollection[0].ConnectionManager = Dts.DtsConvert.GetExtendedInterface(cSource);
+                metaOleDbSource.RuntimeConnectionCollection[0].ConnectionManagerID = cSource.ID;
                 dcSource.SetComponentProperty("ParameterMapping", "\"0\",User::LastTimeStamp;");
                 dcSource.SetComponentProperty("OpenRowset", BELMEVELTable);
                 dcSource.SetComponentProperty("AccessMode", 2); // SQL Command
@@ -700,8 +700,8 @@ namespace BELMEVEL.Analytics.Olap2014
                     LogClass.WriteMethodMessage(ClassName, Method, "Created the data flow Derived column step");
 
                 // Connect the OLE DB Source to the Derived Column
-                IDTSPath100 pathMetricDrvCol = pipeMain.PathCollection.New();
-                pathMetricDrvCol.AttachPathAndPropagateNotifications(metaOleDbSource.OutputCollection[0], metaDerivedColumn.InputCollection[0]);
+                IDTSPath100 pathDataFlow = pipeMain.PathCollection.New();
+                pathDataFlow.AttachPathAndPropagateNotifications(metaOleDbSource.OutputCollection[0], metaDerivedColumn.InputCollection[0]);
                 if (LogClass.ServerLogRequired)
                     LogClass.WriteMethodMessage(ClassName, Method, "Created the data flow Row count step");
 
@@ -714,12 +714,12 @@ namespace BELMEVEL.Analytics.Olap2014
                 dcDest.ProvideComponentProperties();
 
                 // Connect the Derived Column to the OLE DB Destination
-                pathMetricDrvCol = pipeMain.PathCollection.New();
-                pathMetricDrvCol.AttachPathAndPropagateNotifications(metaDerivedColumn.OutputCollection[0], metaOleDbDest.InputCollection[0]);
+                pathDataFlow = pipeMain.PathCollection.New();
+                pathDataFlow.AttachPathAndPropagateNotifications(metaDerivedColumn.OutputCollection[0], metaOleDbDest.InputCollection[0]);
 
-                Dts.ConnectionManager cMetricDest = newPkg.Connections["Belmevel_Analytics_Destination"];
-                metaOleDbDest.RuntimeConnectionCollection[0].ConnectionManager = Dts.DtsConvert.GetExtendedInterface(cMetricDest);
-                metaOleDbDest.RuntimeConnectionCollection[0].ConnectionManagerID = cMetricDest.ID;
+                Dts.ConnectionManager cDest = newPkg.Connections["Belmevel_Analytics_Destination"];
+                metaOleDbDest.RuntimeConnectionCollection[0].ConnectionManager = Dts.DtsConvert.GetExtendedInterface(cDest);
+                metaOleDbDest.RuntimeConnectionCollection[0].ConnectionManagerID = cDest.ID;
 
                 dcDest.SetComponentProperty("AccessMode", 3); // Table or view - fast load
                 dcDest.SetComponentProperty("OpenRowset", string.Format("[dbo].[{0}]", TempTable));
@@ -801,9 +801,9 @@ namespace BELMEVEL.Analytics.Olap2014
                 metaOleDbSource.Name = string.Format("OLE DB Source");
                 IDTSDesigntimeComponent100 dcSource = metaOleDbSource.Instantiate();
                 dcSource.ProvideComponentProperties();
-                Dts.ConnectionManager cMetricSource = newPkg.Connections["Belmevel_Analytics_Destination"];
-                metaOleDbSource.RuntimeConnectionCollection[0].ConnectionManager = Dts.DtsConvert.GetExtendedInterface(cMetricSource);
-                metaOleDbSource.RuntimeConnectionCollection[0].ConnectionManagerID = cMetricSource.ID;
+                Dts.ConnectionManager cSource = newPkg.Connections["Belmevel_Analytics_Destination"];
+                metaOleDbSource.RuntimeConnectionCollection[0].ConnectionManager = Dts.DtsConvert.GetExtendedInterface(cSource);
+                metaOleDbSource.RuntimeConnectionCollection[0].ConnectionManagerID = cSource.ID;
                 dcSource.SetComponentProperty("OpenRowset", TempTable);
                 dcSource.SetComponentProperty("AccessMode", 2); // SQL Command
                 dcSource.SetComponentProperty("SqlCommand", Script);
@@ -822,12 +822,12 @@ namespace BELMEVEL.Analytics.Olap2014
                 dcDest.ProvideComponentProperties();
 
                 // Connect the OLE DB Source to the OLE DB Destination
-                IDTSPath100 pathMetricDrvCol = pipeMain.PathCollection.New();
-                pathMetricDrvCol.AttachPathAndPropagateNotifications(metaOleDbSource.OutputCollection[0], metaOleDbDest.InputCollection[0]);
+                IDTSPath100 pathDataFlow = pipeMain.PathCollection.New();
+                pathDataFlow.AttachPathAndPropagateNotifications(metaOleDbSource.OutputCollection[0], metaOleDbDest.InputCollection[0]);
 
-                Dts.ConnectionManager cMetricDest = newPkg.Connections["Belmevel_Analytics_Destination"];
-                metaOleDbDest.RuntimeConnectionCollection[0].ConnectionManager = Dts.DtsConvert.GetExtendedInterface(cMetricDest);
-                metaOleDbDest.RuntimeConnectionCollection[0].ConnectionManagerID = cMetricDest.ID;
+                Dts.ConnectionManager cDest = newPkg.Connections["Belmevel_Analytics_Destination"];
+                metaOleDbDest.RuntimeConnectionCollection[0].ConnectionManager = Dts.DtsConvert.GetExtendedInterface(cDest);
+                metaOleDbDest.RuntimeConnectionCollection[0].ConnectionManagerID = cDest.ID;
 
                 dcDest.SetComponentProperty("AccessMode", 3); // Table or view - fast load
                 dcDest.SetComponentProperty("OpenRowset", string.Format("[dbo].[{0}]", StageTable));
