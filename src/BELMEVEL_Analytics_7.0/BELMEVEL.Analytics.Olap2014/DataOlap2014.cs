@@ -667,7 +667,7 @@ namespace BELMEVEL.Analytics.Olap2014
                 IDTSComponentMetaData100 metaOleDbSource = pipeMain.ComponentMetaDataCollection.New();
                 metaOleDbSource.ComponentClassID = "DTSAdapter.OleDbSource";
                 metaOleDbSource.ValidateExternalMetadata = true;
-                metaOleDbSource.Name = string.Format("Ole DB Source");
+                metaOleDbSource.Name = "Ole DB Source";
                 IDTSDesigntimeComponent100 dcSource = metaOleDbSource.Instantiate();
                 dcSource.ProvideComponentProperties();
                 Dts.ConnectionManager cSource = newPkg.Connections["Belmevel_Source"];
@@ -798,7 +798,7 @@ namespace BELMEVEL.Analytics.Olap2014
                 IDTSComponentMetaData100 metaOleDbSource = pipeMain.ComponentMetaDataCollection.New();
                 metaOleDbSource.ComponentClassID = "DTSAdapter.OleDbSource";
                 metaOleDbSource.ValidateExternalMetadata = true;
-                metaOleDbSource.Name = string.Format("OLE DB Source");
+                metaOleDbSource.Name = "OLE DB Source";
                 IDTSDesigntimeComponent100 dcSource = metaOleDbSource.Instantiate();
                 dcSource.ProvideComponentProperties();
                 Dts.ConnectionManager cSource = newPkg.Connections["Belmevel_Analytics_Destination"];
