@@ -926,10 +926,10 @@ namespace BELMEVEL.Analytics.Olap2014
             try
             {
                 // Result set
-                IDTSExecuteSQL iectlInsert = (IDTSExecuteSQL)thStep.InnerObject;
-                iectlInsert.ResultSetType = resultSetType;
-                iectlInsert.ResultSetBindings.Add();
-                IDTSResultBinding res = iectlInsert.ResultSetBindings.GetBinding(0);
+                IDTSExecuteSQL iExecuteSQL = (IDTSExecuteSQL)thStep.InnerObject;
+                iExecuteSQL.ResultSetType = resultSetType;
+                iExecuteSQL.ResultSetBindings.Add();
+                IDTSResultBinding res = iExecuteSQL.ResultSetBindings.GetBinding(0);
                 res.ResultName = resultName;
                 res.DtsVariableName = Variable;
             }
@@ -955,8 +955,8 @@ namespace BELMEVEL.Analytics.Olap2014
             try
             {
                 // Parameter binding
-                IDTSExecuteSQL iectlInsert = (IDTSExecuteSQL)thStep.InnerObject;
-                IDTSParameterBinding pbind = iectlInsert.ParameterBindings.Add();
+                IDTSExecuteSQL iExecuteSQL = (IDTSExecuteSQL)thStep.InnerObject;
+                IDTSParameterBinding pbind = iExecuteSQL.ParameterBindings.Add();
                 pbind.DtsVariableName = Variable;
                 pbind.ParameterDirection = Direction;
                 pbind.ParameterName = ParameterNum;
