@@ -691,11 +691,11 @@ namespace BELMEVEL.Analytics.Olap2014
                 dcDrvColumn.ProvideComponentProperties();
                 metaDerivedColumn.InputCollection[0].ExternalMetadataColumnCollection.IsUsed = false;
                 metaDerivedColumn.InputCollection[0].HasSideEffects = false;
-                IDTSOutput100 outputCol = metaDerivedColumn.OutputCollection[0];
-                IDTSOutputColumn100 outputCol_NewCompanyId = dcDrvColumn.InsertOutputColumnAt(outputCol.ID, 0, "Company_Id", "BELMEVEL Company Id");
-                dcDrvColumn.SetOutputColumnDataTypeProperties(outputCol.ID, outputCol_NewCompanyId.ID, DataType.DT_I4, 0, 0, 0, 0);
-                dcDrvColumn.SetOutputColumnProperty(outputCol.ID, outputCol_NewCompanyId.ID, "Expression", CompanyId.ToString());
-                dcDrvColumn.SetOutputColumnDataTypeProperties(outputCol.ID, outputCol_NewCompanyId.ID, DataType.DT_I4, 0, 0, 0, 0);
+                IDTSOutput100 output = metaDerivedColumn.OutputCollection[0];
+                IDTSOutputColumn100 outputCol_NewCompanyId = dcDrvColumn.InsertOutputColumnAt(output.ID, 0, "Company_Id", "BELMEVEL Company Id");
+                dcDrvColumn.SetOutputColumnDataTypeProperties(output.ID, outputCol_NewCompanyId.ID, DataType.DT_I4, 0, 0, 0, 0);
+                dcDrvColumn.SetOutputColumnProperty(output.ID, outputCol_NewCompanyId.ID, "Expression", CompanyId.ToString());
+                dcDrvColumn.SetOutputColumnDataTypeProperties(output.ID, outputCol_NewCompanyId.ID, DataType.DT_I4, 0, 0, 0, 0);
                 if (LogClass.ServerLogRequired)
                     LogClass.WriteMethodMessage(ClassName, Method, "Created the data flow Derived column step");
 
